@@ -22,9 +22,23 @@ namespace Talrenia.AspNetCore.Security.AspNetGroups.Data
         GenericDbSet<IAspNetGroups<TIdentityKey>> AspNetGroups { get; }
         GenericDbSet<IAspNetRolesGroupsLink<TIdentityKey>> AspNetRolesGroupsLink { get; }
         GenericDbSet<IAspNetUserGroups<TIdentityKey>> AspNetUserGroups { get; }
+        /// <summary>
+        /// Each group name with the name of every role linked to it.
+        /// </summary>
+        GenericDbSet<IAspNetGroupRoles> GroupRoles { get; }
 
         GenericDbSet<TUser> Users { get; }
         GenericDbSet<TRole> Roles { get; }
         GenericDbSet<TRoleClaim> RoleClaims { get; }
+    }
+
+    /// <summary>
+    /// The data interface with the Identity user, role and role claim classes themselves.
+    /// </summary>
+    public interface IAspNetGroupsDbContext<TKey, TIdentityKey> : IAspNetGroupsDbContext<TKey, TIdentityKey,
+        IdentityUser<TIdentityKey>, IdentityRole<TIdentityKey>, IdentityRoleClaim<TIdentityKey>>
+        where TKey : IEquatable<TKey>
+        where TIdentityKey : IEquatable<TIdentityKey>
+    {
     }
 }

@@ -31,4 +31,13 @@ namespace Talrenia.AspNetCore.Security.AspNetGroups.Models
         TIdentityKey GroupId { get; set; }
         TIdentityKey UserId { get; set; }
     }
+
+    /// <summary>
+    /// One role reached through one group.
+    /// </summary>
+    public interface IAspNetGroupRoles
+    {
+        string GroupName { get; set; }
+        string RoleName { get; set; }
+    }
 }

@@ -14,7 +14,7 @@ namespace Talrenia.AspNetCore.Security.AspNetGroups.Identity
     /// User store that adds group membership on top of direct user-role rows; every role query
     /// merges both sources.
     /// </summary>
-    public class UserGroupStoreBase<TKey, TIdentityKey, TUser, TRole> : 
+    public class UserRoleAndGroupStoreBase<TKey, TIdentityKey, TUser, TRole> : 
         UserStore<TUser, IdentityRole<TIdentityKey>, IdentityDbContext<TUser, TRole, TIdentityKey>, TIdentityKey>,
         IUserRoleStore<TUser>
             where TKey : IEquatable<TKey>
@@ -24,7 +24,7 @@ namespace Talrenia.AspNetCore.Security.AspNetGroups.Identity
     {
         private IAspNetGroupsDbContext<TKey, TIdentityKey> db; 
 
-        public UserGroupStoreBase(IAspNetGroupsDbContext<TKey, TIdentityKey> db, 
+        public UserRoleAndGroupStoreBase(IAspNetGroupsDbContext<TKey, TIdentityKey> db, 
             IdentityErrorDescriber describer) : base(db as IdentityDbContext<TUser, TRole, TIdentityKey>, describer)
         {
             this.db = db;

@@ -15,7 +15,7 @@ namespace Talrenia.AspNetCore.Security.AspNetGroups.Identity
     /// Claims transformation that adds a role claim for every group the user's role claims name,
     /// following groups nested inside groups. Group names are compared upper-cased throughout.
     /// </summary>
-    public class GroupRolesClaimsTransformationBase<TKey, TIdentityKey> : IClaimsTransformation
+    public class NestedGroupRolesClaimsTransformationBase<TKey, TIdentityKey> : IClaimsTransformation
         where TKey : IEquatable<TKey>
         where TIdentityKey : IEquatable<TIdentityKey>
     {
@@ -25,7 +25,7 @@ namespace Talrenia.AspNetCore.Security.AspNetGroups.Identity
         /// the process. The dictionary entry is created without an expiration.
         /// </summary>
         static MemoryCache memoryCache = new MemoryCache(new MemoryCacheOptions());
-        public GroupRolesClaimsTransformationBase(IAspNetGroupsDbContext<TKey, TIdentityKey> db)
+        public NestedGroupRolesClaimsTransformationBase(IAspNetGroupsDbContext<TKey, TIdentityKey> db)
         {
             this.db = db;
         }
