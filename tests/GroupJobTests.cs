@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.Extensions.DependencyInjection;
+using System;
 using System.Linq;
 using System.Security.Claims;
 using System.Threading.Tasks;
@@ -70,6 +71,8 @@ namespace Talrenia.AspNetCore.Security.AspNetGroups.Tests
             var userManager = database.UserManager;
 
             Assert.True((await userManager.AddToRoleAsync(user, "Staff")).Succeeded);
+            var missing = await Assert.ThrowsAsync<InvalidOperationException>(() => userManager.AddToRoleAsync(user, "Missing"));
+            Assert.Contains("MISSING", missing.Message);
             Assert.Equal(new[] { "Staff" }, await userManager.GetRolesAsync(user));
             Assert.True(await userManager.IsInRoleAsync(user, "Staff"));
             Assert.False(await userManager.IsInRoleAsync(user, "Admins"));
@@ -97,8 +100,13 @@ namespace Talrenia.AspNetCore.Security.AspNetGroups.Tests
             Assert.True((await userManager.AddToRoleAsync(user, "Editor")).Succeeded);
             Assert.Equal(new[] { "Editor", "Reader" }, await userManager.GetRolesAsync(user));
             Assert.True(await userManager.IsInRoleAsync(user, "Editor"));
-            Assert.True(await userManager.IsInRoleAsync(user, "Welcome"));
-            Assert.False(await userManager.IsInRoleAsync(user, "Reader"));
+            // A group grants its linked roles; the group's own name is no role.
+            Assert.True(await userManager.IsInRoleAsync(user, "Reader"));
+            Assert.False(await userManager.IsInRoleAsync(user, "Welcome"));
+            Assert.Equal("bob", Assert.Single(await userManager.GetUsersInRoleAsync("Reader")).UserName);
+
+            Assert.True((await userManager.RemoveFromRoleAsync(user, "Reader")).Succeeded);
+            Assert.Equal(new[] { "Editor" }, await userManager.GetRolesAsync(user));
         }
 
         [Fact]
@@ -116,6 +124,14 @@ namespace Talrenia.AspNetCore.Security.AspNetGroups.Tests
             Assert.Equal(count, (await transformation.TransformAsync(principal)).Claims.Count());
 
             await AssertUnchangedWithoutKnownUser(transformation);
+
+            // A Guid user key is read from the claim too.
+            using var guidDb = new GuidDbContext();
+            var guidUser = new IdentityUser<Guid>("erin") { Id = Guid.NewGuid() };
+            guidDb.Users.Add(guidUser);
+            guidDb.SaveChanges();
+            var guidPrincipal = await new GroupRolesClaimsTransformationBase<Guid, Guid>(guidDb).TransformAsync(TestDatabase.Principal(guidUser.Id.ToString()));
+            Assert.Equal("1", guidPrincipal.FindFirst(UserClaims.GroupsExpandedClaim).Value);
         }
 
         [Fact]

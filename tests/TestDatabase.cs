@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Identity;
+using Microsoft.AspNetCore.Identity.EntityFrameworkCore;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -8,6 +9,11 @@ using System.Threading.Tasks;
 using Talrenia.AspNetCore.Security.AspNetGroups.Data;
 using Talrenia.AspNetCore.Security.AspNetGroups.Example;
 using Talrenia.AspNetCore.Security.AspNetGroups.Helpers;
+using Talrenia.AspNetCore.Security.AspNetGroups.Models;
+using Talrenia.Common.EFCore;
+using GuidData = Talrenia.AspNetCore.Security.AspNetGroups.Data.IAspNetGroupsDbContext<System.Guid, System.Guid,
+    Microsoft.AspNetCore.Identity.IdentityUser<System.Guid>, Microsoft.AspNetCore.Identity.IdentityRole<System.Guid>,
+    Microsoft.AspNetCore.Identity.IdentityRoleClaim<System.Guid>>;
 
 namespace Talrenia.AspNetCore.Security.AspNetGroups.Tests
 {
@@ -74,5 +80,26 @@ namespace Talrenia.AspNetCore.Security.AspNetGroups.Tests
             provider.Dispose();
             connection.Dispose();
         }
+    }
+
+    /// <summary>
+    /// A Guid-keyed Identity context on its own SQLite database in memory. Only its users are
+    /// handed on, which is all a transformation reads for a principal without role claims.
+    /// </summary>
+    sealed class GuidDbContext : IdentityDbContext<IdentityUser<Guid>, IdentityRole<Guid>, Guid>, IAspNetGroupsDbContext<Guid, Guid>
+    {
+        public GuidDbContext() : base(new DbContextOptionsBuilder().UseSqlite("DataSource=:memory:").Options)
+        {
+            Database.OpenConnection();
+            Database.EnsureCreated();
+        }
+
+        GenericDbSet<IdentityUser<Guid>> GuidData.Users => new GenericDbSet<IdentityUser<Guid>, IdentityUser<Guid>>(Users);
+        GenericDbSet<IAspNetGroups<Guid>> GuidData.AspNetGroups => null;
+        GenericDbSet<IAspNetRolesGroupsLink<Guid>> GuidData.AspNetRolesGroupsLink => null;
+        GenericDbSet<IAspNetUserGroups<Guid>> GuidData.AspNetUserGroups => null;
+        GenericDbSet<IAspNetGroupRoles> GuidData.GroupRoles => null;
+        GenericDbSet<IdentityRole<Guid>> GuidData.Roles => null;
+        GenericDbSet<IdentityRoleClaim<Guid>> GuidData.RoleClaims => null;
     }
 }

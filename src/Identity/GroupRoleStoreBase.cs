@@ -78,7 +78,9 @@ namespace Talrenia.AspNetCore.Security.AspNetGroups.Identity
                 }
             }
 
-            if (RefreshCacheTask == null)
+            // The field is read once into the local, which another thread's clearing cannot reach.
+            RefreshCacheTaskLocal = RefreshCacheTask;
+            if (RefreshCacheTaskLocal == null)
             {
                 lock (lockObj)
                 {
@@ -86,12 +88,13 @@ namespace Talrenia.AspNetCore.Security.AspNetGroups.Identity
                     {
                         RefreshCacheTask = RefreshCache(db);
                     }
+                    RefreshCacheTaskLocal = RefreshCacheTask;
                 }
             }
             // This blocks the caller until the load finishes. A faulted load rethrows here as an
             // AggregateException.
-            Task.WaitAll(RefreshCacheTask);
-            return RefreshCacheTask.Result;
+            Task.WaitAll(RefreshCacheTaskLocal);
+            return RefreshCacheTaskLocal.Result;
         }
         /// <summary>
         /// The load uses a context from its own scope, so the shared task does not depend on this

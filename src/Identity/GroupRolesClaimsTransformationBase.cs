@@ -11,6 +11,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Memory;
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
 using System.Security.Claims;
 using System.Threading.Tasks;
@@ -41,9 +42,10 @@ namespace Talrenia.AspNetCore.Security.AspNetGroups.Identity
             if (identityClaim == null)
                 return principal;
 
-            // A claim value that cannot be converted to TIdentityKey makes Convert.ChangeType
-            // throw instead of returning the principal unchanged.
-            var identityKey = (TIdentityKey)Convert.ChangeType(identityClaim.Value, typeof(TIdentityKey));
+            // The key type's converter reads string, number and Guid keys. A claim value that
+            // cannot be converted to TIdentityKey makes it throw instead of returning the
+            // principal unchanged.
+            var identityKey = (TIdentityKey)TypeDescriptor.GetConverter(typeof(TIdentityKey)).ConvertFromInvariantString(identityClaim.Value);
 
             // If no user matches, the principal is returned without the marker claim, so the
             // lookup runs again on the next call.

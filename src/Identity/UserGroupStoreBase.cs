@@ -52,6 +52,12 @@ namespace Talrenia.AspNetCore.Security.AspNetGroups.Identity
                 newUserGroup.GroupId = db.AspNetGroups.Where(a => a.Name == roleName)
                     .Select(a => a.Id)
                     .FirstOrDefault();
+                // No group by this name leaves the default key: report the missing role, as the
+                // base store does, rather than save a row that points at no group.
+                if (EqualityComparer<TIdentityKey>.Default.Equals(newUserGroup.GroupId, default))
+                {
+                    throw new InvalidOperationException($"Role {roleName} does not exist.");
+                }
                 db.AspNetUserGroups.Add(newUserGroup);
                 await db.SaveChangesAsync();
             }

@@ -72,27 +72,28 @@ namespace Talrenia.AspNetCore.Security.AspNetGroups.Identity
         }
 
         /// <summary>
-        /// Group members are matched by a group whose name equals the role name, not by the role
-        /// itself. They are appended without removing users already listed directly.
+        /// Group members are matched through the groups linked to the role, each once. They are
+        /// appended without removing users already listed directly.
         /// </summary>
         public override async Task<IList<TUser>> GetUsersInRoleAsync(string roleName, CancellationToken cancellationToken)
         {
             List<TUser> users = await base.GetUsersInRoleAsync(roleName, cancellationToken) as List<TUser>;
             List<TUser> groupsUsers =
-                (from b in db.AspNetGroups.Where(a => a.Name == roleName)
+                (from b in db.AspNetGroups
                  join c in db.AspNetRolesGroupsLink on b.Id equals c.GroupId
                  join d in db.Roles on c.RoleId equals d.Id
                  join e in db.AspNetUserGroups on c.GroupId equals e.GroupId
                  join k in db.Users on e.UserId equals k.Id
-                 select k).ToList() as List<TUser>;
+                 where d.NormalizedName == roleName
+                 select k).Distinct().ToList() as List<TUser>;
             groupsUsers ??= new List<TUser>();
             users.AddRange(groupsUsers);
             return users;
         }
 
         /// <summary>
-        /// The group lookup runs only when no direct role is found. It also matches by group name
-        /// equal to the role name.
+        /// The group lookup runs only when no direct role is found. It matches the role through
+        /// the links of the user's groups, as GetRolesAsync lists it.
         /// </summary>
         public override async Task<bool> IsInRoleAsync(TUser user, string roleName, CancellationToken cancellationToken)
         {
@@ -100,10 +101,11 @@ namespace Talrenia.AspNetCore.Security.AspNetGroups.Identity
 
             if (!result)
             {
-                var query = (from c in db.AspNetGroups.Where(a => a.Name == roleName)
+                var query = (from c in db.AspNetGroups
                              join f in db.AspNetRolesGroupsLink on c.Id equals f.GroupId
+                             join r in db.Roles on f.RoleId equals r.Id
                              join h in db.AspNetUserGroups on f.GroupId equals h.GroupId
-                             where h.UserId.Equals(user.Id)
+                             where h.UserId.Equals(user.Id) && r.NormalizedName == roleName
                              select h).Any();
 
                 result = query;
@@ -112,17 +114,18 @@ namespace Talrenia.AspNetCore.Security.AspNetGroups.Identity
         }
 
         /// <summary>
-        /// Only the first matching membership row is removed, so the user leaves one group named
-        /// like the role. Other group paths to the role remain.
+        /// Only the first matching membership row is removed, so the user leaves one group linked
+        /// to the role. Other group paths to the role remain.
         /// </summary>
         public override async Task RemoveFromRoleAsync(TUser user, string roleName, CancellationToken cancellationToken)
         {
             await base.RemoveFromRoleAsync(user, roleName, cancellationToken);
 
-            var link = (from a in db.AspNetGroups.Where(a => a.Name == roleName)
+            var link = (from a in db.AspNetGroups
                         join f in db.AspNetRolesGroupsLink on a.Id equals f.GroupId
+                        join r in db.Roles on f.RoleId equals r.Id
                         join h in db.AspNetUserGroups on f.GroupId equals h.GroupId
-                        where h.UserId.Equals(user.Id)
+                        where h.UserId.Equals(user.Id) && r.NormalizedName == roleName
                         select h).FirstOrDefault();
             if (link != null)
             {
