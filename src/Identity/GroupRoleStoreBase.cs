@@ -78,17 +78,17 @@ namespace Talrenia.AspNetCore.Security.AspNetGroups.Identity
                 }
             }
 
-            // The field is read once into the local, which another thread's clearing cannot reach.
+            // Each read of the field goes into the local, which another thread's clearing cannot reach.
             RefreshCacheTaskLocal = RefreshCacheTask;
             if (RefreshCacheTaskLocal == null)
             {
                 lock (lockObj)
                 {
-                    if (RefreshCacheTask == null)
-                    {
-                        RefreshCacheTask = RefreshCache(db);
-                    }
                     RefreshCacheTaskLocal = RefreshCacheTask;
+                    if (RefreshCacheTaskLocal == null)
+                    {
+                        RefreshCacheTask = RefreshCacheTaskLocal = RefreshCache(db);
+                    }
                 }
             }
             // This blocks the caller until the load finishes. A faulted load rethrows here as an
