@@ -15,6 +15,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Security.Claims;
 using System.Threading.Tasks;
+using Talrenia.AspNetCore.Security.AspNetGroups.Constants;
 using Talrenia.AspNetCore.Security.AspNetGroups.Data;
 using System.Linq.Expressions;
 
@@ -54,7 +55,7 @@ namespace Talrenia.AspNetCore.Security.AspNetGroups.Identity
                 return principal;
 
             // Get current roles
-            if (principal.Claims.Any(a => a.Type == "http://schemas.talrenia.local/ws/2021/03/identity/claims/groupsexpanded"))
+            if (principal.Claims.Any(a => a.Type == UserClaims.GroupsExpandedClaim))
                 return principal;
 
             // Distinct keeps each name from being looked up twice, and keeps the later
@@ -127,7 +128,7 @@ namespace Talrenia.AspNetCore.Security.AspNetGroups.Identity
             }
 
             // The marker claim makes later calls for this principal return early.
-            identity.AddClaim(new Claim("http://schemas.talrenia.local/ws/2021/03/identity/claims/groupsexpanded", "1"));
+            identity.AddClaim(new Claim(UserClaims.GroupsExpandedClaim, "1"));
 
             return principal;
         }

@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Claims;
 using System.Threading.Tasks;
+using Talrenia.AspNetCore.Security.AspNetGroups.Constants;
 using Talrenia.AspNetCore.Security.AspNetGroups.Data;
 
 namespace Talrenia.AspNetCore.Security.AspNetGroups.Identity
@@ -38,7 +39,7 @@ namespace Talrenia.AspNetCore.Security.AspNetGroups.Identity
 
                 // The marker claim is added at the end of expansion, so a repeated TransformAsync
                 // call on the same identity returns early instead of expanding again.
-                Claim groupsExpanded = identity.FindFirst("http://schemas.talrenia.local/ws/2021/03/identity/claims/groupsexpanded");
+                Claim groupsExpanded = identity.FindFirst(UserClaims.GroupsExpandedClaim);
                 if (groupsExpanded != null)
                 {
                     if (groupsExpanded.Value != "false")
@@ -83,7 +84,7 @@ namespace Talrenia.AspNetCore.Security.AspNetGroups.Identity
 
                 // Role claims of both schema types are merged, skipping case-insensitive
                 // duplicates.
-                List<string> groupsToRead = (List<string>)identity.FindAll("http://schemas.microsoft.com/ws/2008/06/identity/claims/role").Select(a => a.Value).ToList();
+                List<string> groupsToRead = (List<string>)identity.FindAll(ClaimTypes.Role).Select(a => a.Value).ToList();
                 foreach (var item in identity.FindAll("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/role").Select(a => a.Value).ToList())
                 {
                     if (!groupsToRead.Exists(a=> a.ToUpper()== item.ToUpper()))
@@ -172,7 +173,7 @@ namespace Talrenia.AspNetCore.Security.AspNetGroups.Identity
                         identity.AddClaim(new Claim(ClaimTypes.Role, item));
                     }
                 }
-                Claim newGroupsExpanded = new Claim("http://schemas.talrenia.local/ws/2021/03/identity/claims/groupsexpanded", "false");
+                Claim newGroupsExpanded = new Claim(UserClaims.GroupsExpandedClaim, "false");
                 identity.AddClaim(newGroupsExpanded);
             }
             return principal;
