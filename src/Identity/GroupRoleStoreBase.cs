@@ -51,7 +51,7 @@ namespace Talrenia.AspNetCore.Security.AspNetGroups.Identity
             Result.RoleCache = await db.Roles.Where(a => a.NormalizedName != null).Cast<TRole>().ToListAsync();
             Result.NormalizedNameRoleCache = Result.RoleCache.ToImmutableDictionary(a => a.NormalizedName);
             // Role claims are grouped by RoleId, so a role with no claims has no entry.
-            Result.ClaimCache = (await db.RoleClaims.ToListAsync()).GroupBy(rc => rc.RoleId).Select(g => g).ToImmutableDictionary(a => a.Key, a => a.Select(b => new Claim(b.ClaimType, b.ClaimValue)).ToList() as IList<Claim>);
+            Result.ClaimCache = (await db.RoleClaims.ToListAsync()).GroupBy(rc => rc.RoleId).ToImmutableDictionary(a => a.Key, a => a.Select(b => new Claim(b.ClaimType, b.ClaimValue)).ToList() as IList<Claim>);
             Result.LastCacheLoad = DateTime.Now;
             return Result;
         }

@@ -84,7 +84,7 @@ namespace Talrenia.AspNetCore.Security.AspNetGroups.Identity
 
                 // Role claims of both schema types are merged, skipping case-insensitive
                 // duplicates.
-                List<string> groupsToRead = (List<string>)identity.FindAll(ClaimTypes.Role).Select(a => a.Value).ToList();
+                List<string> groupsToRead = identity.FindAll(ClaimTypes.Role).Select(a => a.Value).ToList();
                 foreach (var item in identity.FindAll("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/role").Select(a => a.Value).ToList())
                 {
                     if (!groupsToRead.Exists(a=> a.ToUpper()== item.ToUpper()))

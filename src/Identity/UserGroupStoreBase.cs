@@ -70,7 +70,7 @@ namespace Talrenia.AspNetCore.Security.AspNetGroups.Identity
                 .Where(h => h.h.c.Id.Equals(user.Id))
                 .Select(h => h.g.Name)
                 .Distinct()
-                .ToListAsync() as IList<string>;
+                .ToListAsync();
         }
 
         public override async Task<IList<TUser>> GetUsersInRoleAsync(string roleName, System.Threading.CancellationToken cancellationToken)

@@ -63,8 +63,7 @@ namespace Talrenia.AspNetCore.Security.AspNetGroups.Identity
                 (from a in db.AspNetUserGroups.Where(a => a.UserId.Equals(user.Id))
                  join f in db.AspNetRolesGroupsLink on a.GroupId equals f.GroupId
                  join h in db.Roles on f.RoleId equals h.Id
-                 select h.Name).ToList() as List<string>;
-            groupsRoles ??= new List<string>();
+                 select h.Name).ToList();
 
             result.AddRange(groupsRoles);
 
@@ -101,14 +100,12 @@ namespace Talrenia.AspNetCore.Security.AspNetGroups.Identity
 
             if (!result)
             {
-                var query = (from c in db.AspNetGroups
+                result = (from c in db.AspNetGroups
                              join f in db.AspNetRolesGroupsLink on c.Id equals f.GroupId
                              join r in db.Roles on f.RoleId equals r.Id
                              join h in db.AspNetUserGroups on f.GroupId equals h.GroupId
                              where h.UserId.Equals(user.Id) && r.NormalizedName == roleName
                              select h).Any();
-
-                result = query;
             }
             return result;
         }
