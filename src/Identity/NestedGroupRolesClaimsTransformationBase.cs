@@ -52,10 +52,10 @@ namespace Talrenia.AspNetCore.Security.AspNetGroups.Identity
                 TIdentityKey identityKey;
                 try
                 {
-                    var x = identity.FindFirst(ClaimTypes.NameIdentifier);
-                    if (x == null)
+                    var userClaim = identity.FindFirst(ClaimTypes.NameIdentifier);
+                    if (userClaim == null)
                     {
-                        x = identity.FindFirst(ClaimTypes.Name);
+                        userClaim = identity.FindFirst(ClaimTypes.Name);
                     }
                     // Only string user keys are converted. Any other key type, or a missing
                     // NameIdentifier and Name, throws, and the catch returns the principal
@@ -63,7 +63,7 @@ namespace Talrenia.AspNetCore.Security.AspNetGroups.Identity
                     Type type = typeof(TIdentityKey);
                     if (type.Equals(typeof(string)))
                     {
-                        identityKey = (TIdentityKey)(object)x.Value;
+                        identityKey = (TIdentityKey)(object)userClaim.Value;
                     }
                     else
                     {
@@ -103,13 +103,13 @@ namespace Talrenia.AspNetCore.Security.AspNetGroups.Identity
                     List<string> gruposAdicionalesProcesar = new List<string>();
                     // Maps an upper-cased group name to the role names it grants. The key includes
                     // both type names, so each key pairing gets its own map.
-                    Dictionary<string, List<string>> newGropus = memoryCache.GetOrCreate($"AspNetGroups-{typeof(TKey).Name + typeof(TIdentityKey).Name}-RoleGroup", entry => new Dictionary<string, List<string>>());
+                    Dictionary<string, List<string>> cachedGroupRoles = memoryCache.GetOrCreate($"AspNetGroups-{typeof(TKey).Name + typeof(TIdentityKey).Name}-RoleGroup", entry => new Dictionary<string, List<string>>());
 
                     // The dictionary is shared across concurrent requests, so every read and write
                     // happens under this lock. The database query runs outside it.
-                    lock (newGropus)
+                    lock (cachedGroupRoles)
                     {
-                        foreach (List<string> item in newGropus.Where(a => groupsToRead.Exists(b => b.ToUpper() == a.Key.ToUpper())).Select(a => a.Value))
+                        foreach (List<string> item in cachedGroupRoles.Where(a => groupsToRead.Exists(b => b.ToUpper() == a.Key.ToUpper())).Select(a => a.Value))
                         {
                             foreach (string gr in item)
                             {
@@ -121,7 +121,7 @@ namespace Talrenia.AspNetCore.Security.AspNetGroups.Identity
                         }
                         foreach (string gr in groupsToRead)
                         {
-                            if (!newGropus.ContainsKey(gr.ToUpper()) && !gruposAdicionalesProcesar.Contains(gr.ToUpper()))
+                            if (!cachedGroupRoles.ContainsKey(gr.ToUpper()) && !gruposAdicionalesProcesar.Contains(gr.ToUpper()))
                             {
                                 gruposAdicionalesProcesar.Add(gr.ToUpper());
                             }
@@ -137,27 +137,27 @@ namespace Talrenia.AspNetCore.Security.AspNetGroups.Identity
                         // The query compares upper-cased group names, matching the keys stored in
                         // the dictionary.
                         var aspNetGroupRoles = await db.GroupRoles.Where(a => gruposAdicionalesProcesar.Contains(a.GroupName.ToUpper())).Select(a => new { a.GroupName, a.RoleName }).ToListAsync();
-                        lock (newGropus)
+                        lock (cachedGroupRoles)
                         {
                             // Every queried name gets an entry, even one with no rows. Without it,
                             // such a name would be queried again on every pass, and the loop would
                             // never end.
                             foreach (string gr in gruposAdicionalesProcesar)
                             {
-                                if (!newGropus.ContainsKey(gr))
+                                if (!cachedGroupRoles.ContainsKey(gr))
                                 {
-                                    newGropus.Add(gr, new List<string>());
+                                    cachedGroupRoles.Add(gr, new List<string>());
                                 }
                             }
                             foreach (var item in aspNetGroupRoles)
                             {
-                                if (!newGropus.ContainsKey(item.GroupName.ToUpper()))
+                                if (!cachedGroupRoles.ContainsKey(item.GroupName.ToUpper()))
                                 {
-                                    newGropus.Add(item.GroupName.ToUpper(), new List<string>());
+                                    cachedGroupRoles.Add(item.GroupName.ToUpper(), new List<string>());
                                 }
-                                if (!newGropus[item.GroupName.ToUpper()].Contains(item.RoleName))
+                                if (!cachedGroupRoles[item.GroupName.ToUpper()].Contains(item.RoleName))
                                 {
-                                    newGropus[item.GroupName.ToUpper()].Add(item.RoleName);
+                                    cachedGroupRoles[item.GroupName.ToUpper()].Add(item.RoleName);
                                 }
                             }
                         }
