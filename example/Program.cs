@@ -14,7 +14,7 @@ namespace Talrenia.AspNetCore.Security.AspNetGroups.Example
 {
     /// <summary>
     /// A caller of the library: registers its stores and claims transformation, seeds groups and
-    /// roles in SQLite in memory, and prints what each job returns.
+    /// roles in SQLite in memory, and prints what each store and transformation returns.
     /// </summary>
     public class Program
     {

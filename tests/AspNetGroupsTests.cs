@@ -13,10 +13,11 @@ using Xunit;
 namespace Talrenia.AspNetCore.Security.AspNetGroups.Tests
 {
     /// <summary>
-    /// One test a job. The role store and both transformations keep static caches, so only one
-    /// test builds a RoleManager and each test uses its own group names.
+    /// One test per store, helper and transformation. The role store and both transformations
+    /// keep static caches, so only one test builds a RoleManager and each test uses its own
+    /// group names.
     /// </summary>
-    public class GroupJobTests
+    public class AspNetGroupsTests
     {
         [Fact]
         public void Seeding_CreatesEachNameOnce_AndLinksAdminRolesOnce()
